@@ -141,7 +141,7 @@ internal sealed class MainPortalForm : Form
         {
             CookieContainer = _cookieContainer,
             UseCookies = true,
-            AutomaticDecompression = DecompressionMethods.All
+            AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
         };
         _pollClient = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) };
 
@@ -214,13 +214,13 @@ internal sealed class MainPortalForm : Form
     }
 
     /// <summary>
-    /// Prefers Environment.ProcessPath when it names an existing file, otherwise falls back to
-    /// Application.ExecutablePath; used for the Run value, the shortcut target and the fallback
-    /// icon.
+    /// Prefers the location of the client's own assembly when it names an existing file (under Mono
+    /// the process is the mono binary), otherwise falls back to Application.ExecutablePath; used for
+    /// the Run value, the shortcut target and the fallback icon.
     /// </summary>
     private static string GetExecutablePathSafe()
     {
-        var probe = Environment.ProcessPath;
+        var probe = typeof(Program).Assembly.Location;
         if (!string.IsNullOrWhiteSpace(probe) && File.Exists(probe)) return probe;
         return Application.ExecutablePath;
     }
@@ -482,7 +482,7 @@ internal sealed class MainPortalForm : Form
                 var message = item.TryGetProperty("message", out var msgEl) ? msgEl.GetString() ?? string.Empty : string.Empty;
                 var url = item.TryGetProperty("linkUrl", out var urlEl) ? urlEl.GetString() ?? "/admin" : "/admin";
 
-                _pendingBalloonUrl = url.StartsWith('/') ? url : "/admin";
+                _pendingBalloonUrl = url.StartsWith("/", StringComparison.Ordinal) ? url : "/admin";
                 _trayIcon.ShowBalloonTip(7500, title, string.IsNullOrWhiteSpace(message) ? "برای مشاهده جزئیات کلیک کنید." : message, ToolTipIcon.Info);
                 notifiedNew++;
             }
