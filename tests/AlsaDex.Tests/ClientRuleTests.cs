@@ -1,0 +1,63 @@
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Xunit;
+
+namespace AlsaDex.Tests;
+
+/// <summary>
+/// The rules the jobs rest on, where the job tests don't reach them.
+/// </summary>
+public sealed class ClientRuleTests : ClientTest
+{
+    [Fact]
+    public void PollFailuresShowTheirStatus()
+    {
+        Build();
+        Call("PollNotificationsSafelyAsync", false);
+        Assert.Equal("🟡 در انتظار ورود به حساب کاربری در برنامه", StatusText);
+        Assert.Equal("سهند v2.25.0 • نیاز به ورود", TrayIcon.Text);
+
+        Form.Show();
+        PumpUntil(() => Field<bool>("_baselineSeeded"));
+        WriteNotificationsText("{ not json");
+        Call("PollNotificationsSafelyAsync", false);
+        Assert.Equal("🟡 عدم دسترسی موقت به سرور (500)", StatusText);
+
+        WriteNotificationsText("{\"chatUnreadCount\":\"two\",\"items\":[]}");
+        Call("PollNotificationsSafelyAsync", false);
+        Assert.Equal("🟡 در حال تلاش مجدد برای اتصال به سرور...", StatusText);
+    }
+
+    [Fact]
+    public void SeenIdsAreReloadedAndTheLast250Kept()
+    {
+        Directory.CreateDirectory(DataDir);
+        File.WriteAllText(Path.Combine(DataDir, "seen_notifications.json"), JsonSerializer.Serialize(Enumerable.Range(0, 300).Select(i => "s" + i)));
+        WriteNotifications(0, 0, ("S299", "/a", false, 0));
+        Start();
+
+        Assert.Empty(Balloons);
+        var saved = JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(DataDir, "seen_notifications.json")))!;
+        Assert.Equal(Enumerable.Range(50, 250).Select(i => "s" + i), saved);
+    }
+
+    [Fact]
+    public void SettingsAreLoadedAndAnUnreadableFileStartsOver()
+    {
+        Directory.CreateDirectory(DataDir);
+        var settingsPath = Path.Combine(DataDir, "desktop_settings.json");
+        File.WriteAllText(settingsPath, "{\"NotificationsEnabled\":false,\"AutoStartEnabled\":false,\"AutoStartInitialized\":true}");
+        Build();
+        Assert.False(NotificationsToggle.Checked);
+        Assert.False(MenuItem("🚀").Checked);
+        Assert.Null(RunRegistryValue);
+        Form.Dispose();
+
+        File.WriteAllText(settingsPath, "not json");
+        Build();
+        Assert.True(NotificationsToggle.Checked);
+        Assert.NotNull(RunRegistryValue);
+        Assert.Contains("\"AutoStartInitialized\": true", SettingsJson);
+    }
+}
