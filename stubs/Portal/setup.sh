@@ -4,6 +4,7 @@
 set -euo pipefail
 crt=/usr/local/share/ca-certificates/pridatro.example.crt
 key=/etc/ssl/private/pridatro.example.key
+mkdir -p "$(dirname "$key")"
 if [ ! -f "$crt" ] || [ ! -f "$key" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=pridatro.example" \
     -addext "subjectAltName=DNS:pridatro.example" -keyout "$key" -out "$crt"
