@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
@@ -94,8 +93,7 @@ public sealed class ClientJobTests : ClientTest
         Assert.Contains("(4 نخوانده)", MenuItem("📢").Text);
         Assert.Equal(new[] { "title new1\nmessage new1", "title new2\nmessage new2" }, Balloons);
         Assert.Equal("/staff/tickets/7", Field<string>("_pendingBalloonUrl"));
-        var saved = System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(DataDir, "seen_notifications.json")))!;
-        Assert.Equal(new[] { "read", "old", "new1", "new2", "new3" }, saved);
+        Assert.Equal(new[] { "read", "old", "new1", "new2", "new3" }, SavedSeenIds);
 
         // After resume from sleep the client polls at once.
         WriteNotifications(7, 1, ("new4", "/f", false, 0));

@@ -33,28 +33,26 @@ public sealed class ClientRuleTests : ClientTest
     public void SeenIdsAreReloadedAndTheLast250Kept()
     {
         Directory.CreateDirectory(DataDir);
-        File.WriteAllText(Path.Combine(DataDir, "seen_notifications.json"), JsonSerializer.Serialize(Enumerable.Range(0, 300).Select(i => "s" + i)));
+        File.WriteAllText(SeenIdsPath, JsonSerializer.Serialize(Enumerable.Range(0, 300).Select(i => "s" + i)));
         WriteNotifications(0, 0, ("S299", "/a", false, 0));
         Start();
 
         Assert.Empty(Balloons);
-        var saved = JsonSerializer.Deserialize<string[]>(File.ReadAllText(Path.Combine(DataDir, "seen_notifications.json")))!;
-        Assert.Equal(Enumerable.Range(50, 250).Select(i => "s" + i), saved);
+        Assert.Equal(Enumerable.Range(50, 250).Select(i => "s" + i), SavedSeenIds);
     }
 
     [Fact]
     public void SettingsAreLoadedAndAnUnreadableFileStartsOver()
     {
         Directory.CreateDirectory(DataDir);
-        var settingsPath = Path.Combine(DataDir, "desktop_settings.json");
-        File.WriteAllText(settingsPath, "{\"NotificationsEnabled\":false,\"AutoStartEnabled\":false,\"AutoStartInitialized\":true}");
+        File.WriteAllText(SettingsPath, "{\"NotificationsEnabled\":false,\"AutoStartEnabled\":false,\"AutoStartInitialized\":true}");
         Build();
         Assert.False(NotificationsToggle.Checked);
         Assert.False(MenuItem("🚀").Checked);
         Assert.Null(RunRegistryValue);
         Form.Dispose();
 
-        File.WriteAllText(settingsPath, "not json");
+        File.WriteAllText(SettingsPath, "not json");
         Build();
         Assert.True(NotificationsToggle.Checked);
         Assert.NotNull(RunRegistryValue);

@@ -31,7 +31,6 @@ public abstract class ClientTest : IDisposable
     private static readonly string VersionFile = Path.Combine(Root, "client-version.json");
     private static Process? _portal;
 
-    private readonly List<Form> _seenDialogs = new();
     protected readonly string DataDir;
     protected readonly List<string> Balloons = new();
     protected readonly List<string> Dialogs = new();
@@ -120,12 +119,12 @@ public abstract class ClientTest : IDisposable
             foreach (var window in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow" && balloonWindows.Add(f)).ToList())
                 Balloons.Add(Read<string>(window, "title") + "\n" + Read<string>(window, "text"));
         };
+        var answeredDialogs = new HashSet<Form>();
         var dialogTimer = new System.Windows.Forms.Timer { Interval = 50 };
         dialogTimer.Tick += (_, _) =>
         {
-            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible && !_seenDialogs.Contains(f)).ToList())
+            foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible && answeredDialogs.Add(f)).ToList())
             {
-                _seenDialogs.Add(dialog);
                 Dialogs.Add(Read<string>(dialog, "msgbox_text"));
                 dialog.DialogResult = answer;
             }
@@ -150,7 +149,10 @@ public abstract class ClientTest : IDisposable
     protected ToolStripMenuItem NotificationsToggle => Field<ToolStripMenuItem>("_trayNotificationsToggleItem");
     protected string StatusText => Field<ToolStripMenuItem>("_trayStatusItem").Text;
     protected HashSet<string> SeenIds => Field<HashSet<string>>("_seenNotificationIds");
-    protected string SettingsJson => File.ReadAllText(Path.Combine(DataDir, "desktop_settings.json"));
+    protected string SettingsPath => Path.Combine(DataDir, "desktop_settings.json");
+    protected string SettingsJson => File.ReadAllText(SettingsPath);
+    protected string SeenIdsPath => Path.Combine(DataDir, "seen_notifications.json");
+    protected string[] SavedSeenIds => System.Text.Json.JsonSerializer.Deserialize<string[]>(File.ReadAllText(SeenIdsPath))!;
     protected static string? RunRegistryValue => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue(RunValue) as string;
     protected static string[] OpenedUrls => File.ReadAllLines(OpenedUrlsFile);
 
