@@ -317,13 +317,13 @@ internal sealed class MainPortalForm : Form
             }
             catch { }
 
-            // Links starting with the portal origin open in the same view, other http or https
+            // Links on the portal origin open in the same view, other http or https
             // links go to the default browser, and anything else is left to WebView2's default
             // handling.
             _webView.CoreWebView2.NewWindowRequested += (_, args) =>
             {
                 var url = args.Uri ?? string.Empty;
-                if (url.StartsWith(BaseOrigin, StringComparison.OrdinalIgnoreCase))
+                if (IsPortalOrigin(url))
                 {
                     args.Handled = true;
                     _webView.CoreWebView2.Navigate(url);

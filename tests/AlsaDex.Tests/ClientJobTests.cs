@@ -65,6 +65,10 @@ public sealed class ClientJobTests : ClientTest
         Assert.True(Browser.RequestNewWindow("https://elsewhere.example/page"));
         PumpUntil(() => OpenedUrls.Length == 1);
         Assert.Equal("https://elsewhere.example/page", OpenedUrls[0]);
+        ExpectBrowserFor("https://pridatro.example.elsewhere.example/page");
+        Assert.True(Browser.RequestNewWindow("https://pridatro.example.elsewhere.example/page"));
+        PumpUntil(() => OpenedUrls.Length == 2);
+        Assert.Equal("https://pridatro.example.elsewhere.example/page", OpenedUrls[1]);
         Assert.False(Browser.RequestNewWindow("mailto:someone@pridatro.example"));
         Assert.Equal("https://pridatro.example/staff/tasks", Browser.Source!.AbsoluteUri);
     }
