@@ -30,11 +30,12 @@ namespace AlsaDex;
 internal sealed class MainPortalForm : Form
 {
     /// <summary>
-    /// Used as a plain string prefix for routing new-window requests, as the cookie lookup origin,
-    /// and as the root for the relative link paths of notifications and menu items.
+    /// Used as the portal origin for routing new-window and permission requests, as the cookie
+    /// lookup origin, and as the root for the portal requests and the link paths of notifications
+    /// and menu items.
     /// </summary>
     private const string BaseOrigin = "https://pridatro.example";
-    private const string StartUrl = "https://pridatro.example/pwa-start";
+    private const string StartUrl = BaseOrigin + "/pwa-start";
     private const string CurrentClientVersion = "2.25.0";
     private const string StartupRunRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
     /// <summary>
@@ -396,7 +397,7 @@ internal sealed class MainPortalForm : Form
             {
                 // A blank domain falls back to the portal host, and a leading dot is trimmed; for
                 // example ".pridatro.example" becomes "pridatro.example".
-                var domain = string.IsNullOrWhiteSpace(c.Domain) ? "pridatro.example" : c.Domain.TrimStart('.');
+                var domain = string.IsNullOrWhiteSpace(c.Domain) ? uri.Host : c.Domain.TrimStart('.');
                 _cookieContainer.Add(uri, new Cookie(c.Name, c.Value, string.IsNullOrWhiteSpace(c.Path) ? "/" : c.Path, domain));
             }
         }
@@ -413,7 +414,7 @@ internal sealed class MainPortalForm : Form
         try
         {
             await SyncCookiesFromWebViewAsync();
-            using var resp = await _pollClient.GetAsync("https://pridatro.example/api/notifications?limit=15");
+            using var resp = await _pollClient.GetAsync($"{BaseOrigin}/api/notifications?limit=15");
             // On 401 or 403 the counters are left unchanged and only the waiting-for-login texts
             // are shown.
             if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
@@ -627,7 +628,7 @@ internal sealed class MainPortalForm : Form
         string connStatus = "در حال بررسی...";
         try
         {
-            using var resp = await _pollClient.GetAsync("https://pridatro.example/health");
+            using var resp = await _pollClient.GetAsync($"{BaseOrigin}/health");
             connStatus = resp.IsSuccessStatusCode ? "اتصال به سرور برقرار است (آنلاین)" : $"کد وضعیت سرور: {(int)resp.StatusCode}";
         }
         catch (Exception ex) { connStatus = "خطا در ارتباط با سرور: " + ex.Message; }
@@ -688,7 +689,7 @@ internal sealed class MainPortalForm : Form
     {
         try
         {
-            using var doc = JsonDocument.Parse(await _pollClient.GetStringAsync("https://pridatro.example/apps/client-version.json"));
+            using var doc = JsonDocument.Parse(await _pollClient.GetStringAsync($"{BaseOrigin}/apps/client-version.json"));
             if (!doc.RootElement.TryGetProperty("windows", out var winEl)) return;
             string? remoteVersion = winEl.TryGetProperty("versionName", out var rvEl) ? rvEl.GetString() : null;
             string? downloadUrl = winEl.TryGetProperty("downloadUrl", out var dlEl) ? dlEl.GetString() : null;
