@@ -8,12 +8,12 @@ using Xunit;
 namespace AlsaDex.Tests;
 
 /// <summary>
-/// One test for each job of the client (../shared/JOBS.md), numbered as there.
+/// One test for each thing the client does, driven through its tray, window and browser.
 /// </summary>
 public sealed class ClientJobTests : ClientTest
 {
     [Fact]
-    public void Job01_StartOpensThePortalInTheWindowWithTrayAndPolling()
+    public void StartOpensThePortalInTheWindowWithTrayAndPolling()
     {
         WriteNotifications(3, 1);
         Start();
@@ -30,7 +30,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job02_HiddenStartShowsOnlyTheTrayIcon()
+    public void HiddenStartShowsOnlyTheTrayIcon()
     {
         Start(startMinimized: true);
         Pump(300);
@@ -42,7 +42,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job03_ShowEventBringsTheRunningClientForward()
+    public void ShowEventBringsTheRunningClientForward()
     {
         Start(startMinimized: true);
 
@@ -54,7 +54,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job04_PortalBrowserMarksItsUserAgentAndRoutesNewWindows()
+    public void PortalBrowserMarksItsUserAgentAndRoutesNewWindows()
     {
         Start();
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Browser.Settings.UserAgent, "PridatroNativeDesktop/2.25"));
@@ -74,7 +74,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job04_PermissionsAreGrantedOnlyToThePortalForMediaAndNotifications()
+    public void PermissionsAreGrantedOnlyToThePortalForMediaAndNotifications()
     {
         Start();
 
@@ -85,7 +85,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job05_FirstPollSeedsSeenIdsThenShowsAtMostTwoBalloons()
+    public void FirstPollSeedsSeenIdsThenShowsAtMostTwoBalloons()
     {
         WriteNotifications(2, 1,
             ("read", "/a", true, 1), ("old", "/b", false, 60), ("new1", "/c", false, 1), ("new2", "/staff/tickets/7", false, 2), ("new3", "/e", false, 3));
@@ -107,7 +107,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job06_BalloonAndIconClicksRestoreTheWindow()
+    public void BalloonAndIconClicksRestoreTheWindow()
     {
         WriteNotifications(0, 0, ("n1", "/staff/tickets/7", false, 0));
         Start();
@@ -132,7 +132,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job07_TrayItemsOpenTheirPages()
+    public void TrayItemsOpenTheirPages()
     {
         Start();
         var pages = new[] { ("🏠", "/pwa-start"), ("💬", "/admin/chat"), ("📋", "/staff/tasks"), ("✅", "/staff/todos"), ("🎫", "/staff/tickets"), ("🕒", "/staff/dailyreports"), ("📢", "/announcements"), ("👤", "/admin/profile") };
@@ -146,7 +146,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job08_ReloadFetchesTheCurrentPageAgain()
+    public void ReloadFetchesTheCurrentPageAgain()
     {
         Start();
         MenuItem("👤").PerformClick();
@@ -160,7 +160,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job09_LiveNotificationsToggleStopsAndForcesBalloons()
+    public void LiveNotificationsToggleStopsAndForcesBalloons()
     {
         WriteNotifications(0, 0, ("u1", "/a", false, 0));
         Start();
@@ -186,7 +186,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job10_AutoStartIsWrittenOnFirstRunAndFollowsTheToggle()
+    public void AutoStartIsWrittenOnFirstRunAndFollowsTheToggle()
     {
         Build();
         var expected = "\"" + typeof(MainPortalForm).Assembly.Location + "\" --minimized";
@@ -208,7 +208,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job11_ConnectionSelfTestReportsHealthAndAutoStartThenPolls()
+    public void ConnectionSelfTestReportsHealthAndAutoStartThenPolls()
     {
         Start();
         WriteNotifications(0, 0, ("n1", "/a", false, 0));
@@ -221,7 +221,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job12_DesktopShortcutWithoutWScriptShellShowsTheWarning()
+    public void DesktopShortcutWithoutWScriptShellShowsTheWarning()
     {
         Start();
 
@@ -231,7 +231,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job13_HideAndCloseKeepTheClientInTheTray()
+    public void HideAndCloseKeepTheClientInTheTray()
     {
         Start();
 
@@ -251,7 +251,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job14_AutomaticUpdateCheckPromptsOncePerRun()
+    public void AutomaticUpdateCheckPromptsOncePerRun()
     {
         WriteVersion("2.26.0");
         Start();
@@ -265,7 +265,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job14_ManualUpdateCheckAnswersForEachVersion()
+    public void ManualUpdateCheckAnswersForEachVersion()
     {
         WriteVersion("2.26.0");
         ExpectBrowserFor("https://pridatro.example/apps/AlsaDex-2.26.0.exe");
@@ -290,7 +290,7 @@ public sealed class ClientJobTests : ClientTest
     }
 
     [Fact]
-    public void Job15_ExitClosesForGood()
+    public void ExitClosesForGood()
     {
         Start();
 

@@ -6,7 +6,7 @@ using Xunit;
 namespace AlsaDex.Tests;
 
 /// <summary>
-/// The rules the jobs rest on, where the job tests don't reach them.
+/// The rules those tests rest on, where they don't reach them.
 /// </summary>
 public sealed class ClientRuleTests : ClientTest
 {
